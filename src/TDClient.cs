@@ -17,6 +17,8 @@ public class TDClient {
     public ConnectionStatus connectionStatus = ConnectionStatus.NoConnection;
     TDOutlookLib32 lib32 = new TDOutlookLib32();
     TDOutlookLib64 lib64 = new TDOutlookLib64();
+    // The native library is set up by the client's first query, not again for each one.
+    bool initialized = false;
 
     public TDClient(ref TDConnectionInfo.AgentInfo agentInfo) {
         agent = agentInfo;
@@ -43,13 +45,13 @@ public class TDClient {
         Int32 status;
         IntPtr reply;
         try {
-            if (IntPtr.Size == 4) {
-                lib32.initDll(null);
-                reply = lib32.sendQuerytoTD(request, method, bytes, timeout, out status);
-            } else {
-                lib64.initDll(null);
-                reply = lib64.sendQuerytoTD(request, method, bytes, timeout, out status);
+            if (!initialized) {
+                if (IntPtr.Size == 4) lib32.initDll(null);
+                else lib64.initDll(null);
+                initialized = true;
             }
+            if (IntPtr.Size == 4) reply = lib32.sendQuerytoTD(request, method, bytes, timeout, out status);
+            else reply = lib64.sendQuerytoTD(request, method, bytes, timeout, out status);
         } catch (Exception e) {
             connectionStatus = ConnectionStatus.InternalError;
             throw new TDException(TDStrings.InternalError, e.Message);
