@@ -34,7 +34,8 @@ public class TDRegistration {
     }
 
     static String[] readStore() {
-        return File.Exists(storeFile()) ? File.ReadAllLines(storeFile()) : new String[0];
+        String file = storeFile();
+        return File.Exists(file) ? File.ReadAllLines(file) : new String[0];
     }
 
     /// <summary>
@@ -46,8 +47,9 @@ public class TDRegistration {
             if (stored.Split('\t')[0] != key) lines.Add(stored);
         }
         if (line != null) lines.Add(line);
-        Directory.CreateDirectory(Path.GetDirectoryName(storeFile()));
-        File.WriteAllLines(storeFile(), lines);
+        String file = storeFile();
+        Directory.CreateDirectory(Path.GetDirectoryName(file));
+        File.WriteAllLines(file, lines);
     }
 
     public static bool isBlocked() {
