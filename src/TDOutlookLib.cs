@@ -477,7 +477,8 @@ namespace PriroVel {
 
                   private void textBoxModifiedChanged(object sender, EventArgs e)
                   {
-                    connectButton.Enabled=(this.userTextBox.Text.Length > 0 && this.passwordTextBox.Text.Length > 0);
+                    // Stays disabled while the worker runs, since RunWorkerAsync throws on a busy worker.
+                    connectButton.Enabled=(!backgroundWorker1.IsBusy && this.userTextBox.Text.Length > 0 && this.passwordTextBox.Text.Length > 0);
                   }
                   /// <summary>
                   /// register=false forces a plain check. register=true runs whatever action
@@ -485,12 +486,14 @@ namespace PriroVel {
                   /// </summary>
                   private void backgroundTask(bool register)
                   {
-                      // The worker's completion handler puts back the saved value. Message display
-                      // stays suppressed while the worker runs.
+                      // The worker's completion handler puts back the saved value, or the branch
+                      // below when no worker runs. Message display stays suppressed while the
+                      // worker runs.
                       backgroundShow = TDUtils.noShow;
                       TDUtils.noShow = true;
                       if(!spaceConfig.isAgent())
                       {
+                        TDUtils.noShow = backgroundShow;
                         connectionStatus = TDClient.ConnectionStatus.NoConnection;
                         updateStatus();
                         return; 
@@ -507,7 +510,8 @@ namespace PriroVel {
                       backgroundConnection = new TDClient(ref spaceConfig);
                       backgroundCanceled = false;
 
-                      backgroundWorker1.RunWorkerAsync();
+                      // The worker gets the user and password as read here, on the UI thread.
+                      backgroundWorker1.RunWorkerAsync(new String[] {userTextBox.Text, passwordTextBox.Text});
                   }
                     private void connectButton_Click(object sender, EventArgs e)
                   {
@@ -539,7 +543,8 @@ namespace PriroVel {
                       if(this.backgroundCanceled) 
                         return;
                         if(this.buttonAction == ButtonAction.Do_Registration) {
-                          isRegistered = theRegistration.register (userTextBox.Text, passwordTextBox.Text);
+                          String[] login = (String[])e.Argument;
+                          isRegistered = theRegistration.register (login[0], login[1]);
                         }
                       // Check-only runs verify a registration known from earlier. Registration
                       // runs verify the result of register.

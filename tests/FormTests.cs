@@ -110,11 +110,13 @@ public class FormTests : IDisposable {
 
     [Fact]
     public void J4_empty_connection_runs_no_test() {
+        TDUtils.noShow = false;
         AgentConnectionForm form = open(new TDConnectionInfo.AgentInfo());
         Assert.False(control<ProgressBar>(form, "progressBar1").Visible);
         Assert.Equal(TDStrings.NoConnection, text(form, "StatusInfoLabel"));
         Assert.False(control<TextBox>(form, "userTextBox").Enabled || control<TextBox>(form, "passwordTextBox").Enabled);
         Assert.False(control<Button>(form, "connectButton").Enabled || form.connectionOK());
+        Assert.False(TDUtils.noShow);
     }
 
     [Fact]
@@ -150,7 +152,12 @@ public class FormTests : IDisposable {
         Button connect = control<Button>(form, "connectButton");
         control<TextBox>(form, "userTextBox").Text = "alice";
         Assert.False(connect.Enabled);
-        register(form, "alice", "wrong");
+        control<TextBox>(form, "passwordTextBox").Text = "wrong";
+        connect.PerformClick();
+        // Typing while the registration runs must not enable the button again.
+        control<TextBox>(form, "userTextBox").Text = "alice2";
+        Assert.False(connect.Enabled);
+        waitIdle(form);
         Assert.Equal(TDStrings.Connected, text(form, "StatusInfoLabel"));
         Assert.False(form.registeredOK());
         Assert.True(form.connectionOK());
