@@ -283,7 +283,7 @@ namespace PriroVel {
                     // Relies on enum order: every status at or after Csa_Connected counts as
                     // connected. Reordering ConnectionStatus changes this test and the one in
                     // updateStatus.
-                    return ((int)connectionStatus) >= (int)TDClient.ConnectionStatus.Csa_Connected;
+                    return connectionStatus >= TDClient.ConnectionStatus.Csa_Connected;
                   }
 
                   public bool registeredOK()
@@ -343,7 +343,7 @@ namespace PriroVel {
                         loadConnectionButton.Enabled = false;
                     }
                     else { 
-                        if(((int)connectionStatus) >= (int)TDClient.ConnectionStatus.Csa_Connected) {
+                        if(connectionStatus >= TDClient.ConnectionStatus.Csa_Connected) {
                            // Needs both user and password, the same rule textBoxModifiedChanged
                            // applies while typing.
                            connectButton.Enabled=(this.userTextBox.Text.Length > 0 && this.passwordTextBox.Text.Length > 0);
