@@ -88,7 +88,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J3_opens_connected_and_verifies_stored_registration() {
+    public void opens_connected_and_verifies_stored_registration() {
         agent.start();
         AgentConnectionForm form = open(agent.info());
         Assert.True(control<ProgressBar>(form, "progressBar1").Visible);
@@ -109,7 +109,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J4_empty_connection_runs_no_test() {
+    public void empty_connection_runs_no_test() {
         TDUtils.noShow = false;
         AgentConnectionForm form = open(new TDConnectionInfo.AgentInfo());
         Assert.False(control<ProgressBar>(form, "progressBar1").Visible);
@@ -120,7 +120,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J5_loads_connection_file() {
+    public void loads_connection_file() {
         agent.start();
         String folder = Path.Combine(Path.GetTempPath(), "tdtests-files");
         Directory.CreateDirectory(folder);
@@ -145,7 +145,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J6_registers_and_stores_the_registration() {
+    public void registers_and_stores_the_registration() {
         agent.start();
         AgentConnectionForm form = open(agent.info());
         waitIdle(form);
@@ -174,7 +174,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J7_unregisters() {
+    public void unregisters() {
         agent.start();
         AgentConnectionForm form = open(agent.info());
         waitIdle(form);
@@ -192,7 +192,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J8_retries_a_failed_connection() {
+    public void retries_a_failed_connection() {
         AgentConnectionForm form = open(agent.info());
         waitIdle(form);
         Assert.Contains(TDStrings.ConnectionFailed, messages);
@@ -207,7 +207,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J9_blocked_registration_stays_blocked() {
+    public void blocked_registration_stays_blocked() {
         agent.start("alice:secret --blocked");
         AgentConnectionForm form = open(agent.info());
         waitIdle(form);
@@ -224,7 +224,7 @@ public class FormTests : IDisposable {
     }
 
     [Fact]
-    public void J10_shows_password_and_close_cancels_the_test() {
+    public void shows_password_and_close_cancels_the_test() {
         agent.start();
         AgentConnectionForm form = open(agent.info());
         waitIdle(form);

@@ -35,7 +35,7 @@ public class QueryTests : IDisposable {
     }
 
     [Fact]
-    public void J1_current_library_queries_logs_and_cancels() {
+    public void current_library_queries_logs_and_cancels() {
         agent.start();
         String log = Path.GetTempFileName();
         TDOutlookLib64 lib = new TDOutlookLib64();
@@ -58,7 +58,7 @@ public class QueryTests : IDisposable {
     }
 
     [Fact]
-    public void J2_old_library_falls_back_to_version_1() {
+    public void old_library_falls_back_to_version_1() {
         agent.start();
         TDOutlookLib32 lib = new TDOutlookLib32();
         lib.initDll(null);
